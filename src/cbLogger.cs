@@ -44,6 +44,7 @@ namespace Brilara.Gravity
                 eventLog.WriteEntry(Msg, type);
             }
             catch (Exception) { }
+            eventLog.Dispose();
         }
     }
 }

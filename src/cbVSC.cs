@@ -72,6 +72,8 @@ namespace Brilara.Gravity
             {
                 logEvent(e.Message, true);
                 sendReply(cbConstants.ProtVSCError, e.Message);
+                if (back != null)
+                    back.Dispose();
                 back = null;
                 Vss = null;
             }
@@ -96,6 +98,8 @@ namespace Brilara.Gravity
             finally
             {
 
+                if (back != null)
+                    back.Dispose();
                 Vss = null;
                 back = null;
             }
@@ -119,6 +123,8 @@ namespace Brilara.Gravity
             }
             finally
             {
+                if (back != null)
+                    back.Dispose();
                 Vss = null;
                 back = null;
             }

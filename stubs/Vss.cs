@@ -23,7 +23,7 @@ namespace Alphaleonis.Win32.Vss
         IVssBackupComponents CreateVssBackupComponents();
     }
 
-    public interface IVssBackupComponents
+    public interface IVssBackupComponents : IDisposable
     {
         void InitializeForBackup(string bootableSystemStateDocument);
         void SetBackupState(bool selectComponents, bool backupBootableSystemState, VssBackupType backupType, bool partialFileSupport);
@@ -118,6 +118,13 @@ namespace Alphaleonis.Win32.Vss
             lock (sets)
                 if (!sets.Remove(snapshotSetId))
                     throw new ArgumentException("The snapshot set " + snapshotSetId + " does not exist");
+        }
+
+        // releasing the components releases the set they started and did not delete
+        public void Dispose()
+        {
+            lock (sets)
+                sets.Remove(setId);
         }
     }
 }
