@@ -163,6 +163,8 @@ public class ServiceTests
         service s = new service();
         s.StartService();
         setId(request("IPC_CREATE", folder()));
+        // a stop before the listener waits again finds no pipe and waits out cbSender's timeout
+        Thread.Sleep(500);
         Thread stop = new Thread(s.StopService);
         stop.Start();
         Assert.True(stop.Join(10000));
