@@ -41,7 +41,7 @@ namespace Brilara.Gravity
             {
                 try
                 {
-                    pipeStream.Connect(60000);
+                    pipeStream.Connect(cbConstants.TimeOut);
                     if (pipeStream.IsConnected)
                     {
                         using (StreamWriter sw = new StreamWriter(pipeStream, System.Text.Encoding.Unicode))
