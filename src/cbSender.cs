@@ -56,10 +56,7 @@ namespace Brilara.Gravity
                             v.Add(cbConstants.ControlNr);
                             v.Add(u.CommaText);
 
-                            string S = v.CommaText;
-                            char[] charS = new char[S.Length];
-                            S.CopyTo(0, charS, 0, S.Length);
-                            sw.Write(charS, 0, S.Length);
+                            sw.Write(v.CommaText);
                         }
                     }
                 }
